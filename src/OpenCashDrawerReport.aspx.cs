@@ -26,7 +26,7 @@ public partial class _OpenCashDrawerReport : System.Web.UI.Page
     {
         
          // A connection is set up on every request, postbacks included, because the report query
-         // runs on a postback. Page_UnLoad closes it.
+         // runs on a postback. Page_Unload closes it.
          sqlConn = objDB.EstablishConnection();
 
         // The lists are filled only on first load. Refilling them on a postback would add the
@@ -152,8 +152,8 @@ public partial class _OpenCashDrawerReport : System.Web.UI.Page
     }
     public void yearOfFinishedPeriodLoop()
     {
-        // Years 2015 to 2025 sit at indexes 0 to 10 in that order.
-        for (int i = 2015; i <= 2025; i++)
+        // Years 2015 to the current year sit at indexes 0, 1, 2 and so on in that order.
+        for (int i = 2015; i <= System.DateTime.Now.Year; i++)
         {
             ddlFinishedYearPeriod.Items.Insert(i - 2015, "" + i + "");
             ddlFinishedYearPeriod.Items[i - 2015].Value = "" + i + "";
@@ -163,7 +163,7 @@ public partial class _OpenCashDrawerReport : System.Web.UI.Page
     }
     public void yearOfBeginPeriodLoop()
     {
-        for (int i = 2015; i <= 2025; i++)
+        for (int i = 2015; i <= System.DateTime.Now.Year; i++)
         {
             ddlBeganYearPeriod.Items.Insert(i - 2015, "" + i + "");
             ddlBeganYearPeriod.Items[i - 2015].Value = "" + i + "";
@@ -175,7 +175,7 @@ public partial class _OpenCashDrawerReport : System.Web.UI.Page
 
     public void yearOfMonthlyLoop()
     {
-        for (int i = 2015; i <= 2025; i++)
+        for (int i = 2015; i <= System.DateTime.Now.Year; i++)
         {
             ddlYearOfMonthly.Items.Insert(i - 2015, "" + i + "");
             ddlYearOfMonthly.Items[i - 2015].Value = "" + i + "";
@@ -184,7 +184,7 @@ public partial class _OpenCashDrawerReport : System.Web.UI.Page
     }
     public void yearOfDailyLoop()
     {
-        for (int i = 2015; i <= 2025; i++)
+        for (int i = 2015; i <= System.DateTime.Now.Year; i++)
         {
             ddlYearOfDaily.Items.Insert(i - 2015, "" + i + "");
             ddlYearOfDaily.Items[i - 2015].Value = "" + i + "";
@@ -444,7 +444,7 @@ public partial class _OpenCashDrawerReport : System.Web.UI.Page
 
     }
 
-    protected void Page_UnLoad(object sender, EventArgs e)
+    protected void Page_Unload(object sender, EventArgs e)
     {
         // Closes the connection opened in Page_Load, including on requests that ran no query.
         sqlConn.Close();
