@@ -19,6 +19,7 @@ stop() {
 }
 
 if [ "$1" = stop ]; then stop; exit 0; fi
+if [ "$1" = test ]; then trap stop EXIT; fi
 
 mkdir -p "$RUN"
 dotnet build POSMySQL -nologo -v q
@@ -38,19 +39,19 @@ GRANT ALL ON pos.* TO 'pos'@'127.0.0.1';
 END
 $SQL pos <db/schema.sql
 
-if [ ! -f "$RUN/fastcgi.pid" ]; then
+running() { [ -f "$1" ] && kill -0 "$(cat "$1")" 2>/dev/null; }
+if ! running "$RUN/fastcgi.pid"; then
     setsid fastcgi-mono-server4 /applications=/:"$ROOT/src" /socket=tcp:127.0.0.1:9000 \
         </dev/null >"$RUN/fastcgi.log" 2>&1 &
     echo $! >"$RUN/fastcgi.pid"
 fi
-[ -f "$RUN/nginx.pid" ] && kill -0 "$(cat "$RUN/nginx.pid")" 2>/dev/null || nginx -p "$ROOT" -c conf/nginx.conf
+running "$RUN/nginx.pid" || nginx -p "$ROOT" -c conf/nginx.conf
 # The first request compiles the page; nginx answers 502 until fastcgi-mono-server4 listens.
 for i in $(seq 120); do
     case $(curl -s -o /dev/null -w '%{http_code}' "$URL") in 000|502) sleep 1 ;; *) break ;; esac
 done
 
 if [ "$1" = test ]; then
-    trap stop EXIT
     dotnet test tests -nologo
 else
     echo "Open Cash Drawer Report: $URL"
