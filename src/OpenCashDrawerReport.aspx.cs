@@ -78,10 +78,10 @@ public partial class _OpenCashDrawerReport : System.Web.UI.Page
             // March 2024".
             dateDailyForPrint = ddlDayOfDaily.SelectedItem.ToString() + ' ' + ddlMonthOfDaily.SelectedItem.ToString() + ' ' + ddlYearOfDaily.SelectedItem.ToString();
 
-            exceptionDateDaily();
-            // The heading goes into the buffer before queryData appends the table.
+            // The heading goes into the buffer before queryData appends the table. If the day is
+            // past the end of its month, an alert is shown and no table is produced.
             strHtml(Convert.ToString(ddlAllShop.SelectedItem), dateDailyForPrint);
-            queryData(ddlAllShop.SelectedValue.ToString(), dateDaily, dateDaily);
+            exceptionDateDaily(ddlAllShop.SelectedValue.ToString(), dateDaily, dateDaily);
         }
         else if (rbMonthly.Checked == true)
         {
@@ -259,7 +259,7 @@ public partial class _OpenCashDrawerReport : System.Web.UI.Page
         }
     }
 
-    void exceptionDateDaily()
+    void exceptionDateDaily(string indexid, string dateFrom, string dateTo)
     {
         int DaysInMonthDaily;
         DaysInMonthDaily = System.DateTime.DaysInMonth(Convert.ToInt32(ddlYearOfDaily.SelectedValue.ToString()), Convert.ToInt32(ddlMonthOfDaily.SelectedValue.ToString()));
@@ -267,6 +267,10 @@ public partial class _OpenCashDrawerReport : System.Web.UI.Page
         if (Convert.ToInt32(ddlDayOfDaily.SelectedValue.ToString()) > DaysInMonthDaily)
         {
             exceptionData("No date in this month");
+        }
+        else
+        {
+            queryData(indexid, dateFrom, dateTo);
         }
     }
     void exceptionData(string msg)
@@ -406,8 +410,9 @@ public partial class _OpenCashDrawerReport : System.Web.UI.Page
         Response.Charset = "UTF-8";
         Response.ContentType = "application/excel";
         Response.BufferOutput = true;
-        // The file name includes the current time, so repeated exports get different names.
-        Response.AddHeader("content-disposition", "attachment;filename=Open_Cash_Drawer_Report'" + DateTime.Now.ToString() + "'.xls");
+        // The file name includes the current time, so repeated exports get different names. The
+        // time is written in digits and dashes only, and the name is quoted.
+        Response.AddHeader("content-disposition", "attachment;filename=\"Open_Cash_Drawer_Report_" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss", System.Globalization.CultureInfo.InvariantCulture) + ".xls\"");
 
         Response.Write("<html xmlns:x=\"urn:schemas-microsoft-com:office:excel\">");
         Response.Write("<head>");

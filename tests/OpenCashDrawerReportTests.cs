@@ -146,7 +146,7 @@ public class OpenCashDrawerReportTests
         Assert.Equal("application/excel", response.Content.Headers.ContentType.MediaType);
         var disposition = response.Content.Headers.NonValidated["Content-Disposition"].ToString();
         Assert.StartsWith("attachment;", disposition);
-        Assert.EndsWith(".xls", disposition);
+        Assert.EndsWith(".xls\"", disposition);
         var workbook = response.Content.ReadAsStringAsync().Result;
         Assert.Contains("<x:ExcelWorkbook>", workbook);
         Assert.Equal(new[] { "leap day" }, Reasons(workbook));
