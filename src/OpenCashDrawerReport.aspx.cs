@@ -224,7 +224,7 @@ public partial class _OpenCashDrawerReport : System.Web.UI.Page
         ddlFinishedDayPeriod.SelectedValue = System.DateTime.Now.Day.ToString();
     }
 
-    void exceptionDateFinishedPeriod(string indexid, string dateForm, string dateTo)
+    void exceptionDateFinishedPeriod(string indexid, string dateFrom, string dateTo)
     {
         int DaysInMonthFinishedPeriod;
         // The day lists always hold 31 days, so a day past the month's end must be caught here.
@@ -237,7 +237,7 @@ public partial class _OpenCashDrawerReport : System.Web.UI.Page
         }
         else
         {
-            queryData(indexid, dateForm, dateTo);
+            queryData(indexid, dateFrom, dateTo);
         }
     }
 
