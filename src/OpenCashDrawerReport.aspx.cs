@@ -193,12 +193,12 @@ public partial class _OpenCashDrawerReport : System.Web.UI.Page
     }
     public void dayOfDailyLoop()
     {
-        // Each day is inserted at index 0 (i - i is always 0) while counting down from 31. The
+        // Each day is inserted at index 0 while counting down from 31. The
         // list therefore ends in ascending order, 1 to 31.
         for (var i = 31; i >= 1; i--)
         {
-            ddlDayOfDaily.Items.Insert(i - i, "" + i + "");
-            ddlDayOfDaily.Items[i - i].Value = "" + i + "";
+            ddlDayOfDaily.Items.Insert(0, "" + i + "");
+            ddlDayOfDaily.Items[0].Value = "" + i + "";
         }
         // Every day 1 to 31 exists, so today's day can always be selected.
         ddlDayOfDaily.SelectedValue = System.DateTime.Now.Day.ToString();
@@ -208,8 +208,8 @@ public partial class _OpenCashDrawerReport : System.Web.UI.Page
 
         for (var i = 31; i >= 1; i--)
         {
-            ddlBeganDayPeriod.Items.Insert(i - i, "" + i + "");
-            ddlBeganDayPeriod.Items[i - i].Value = "" + i + "";
+            ddlBeganDayPeriod.Items.Insert(0, "" + i + "");
+            ddlBeganDayPeriod.Items[0].Value = "" + i + "";
         }
         ddlBeganDayPeriod.SelectedValue = System.DateTime.Now.Day.ToString();
     }
@@ -218,8 +218,8 @@ public partial class _OpenCashDrawerReport : System.Web.UI.Page
 
         for (var i = 31; i >= 1; i--)
         {
-            ddlFinishedDayPeriod.Items.Insert(i - i, "" + i + "");
-            ddlFinishedDayPeriod.Items[i - i].Value = "" + i + "";
+            ddlFinishedDayPeriod.Items.Insert(0, "" + i + "");
+            ddlFinishedDayPeriod.Items[0].Value = "" + i + "";
         }
         ddlFinishedDayPeriod.SelectedValue = System.DateTime.Now.Day.ToString();
     }
