@@ -296,11 +296,9 @@ public partial class _OpenCashDrawerReport : System.Web.UI.Page
     /// </summary>
     public static string createInvariantDate(int year, int month, int dayOfMonth)
     {
-        var formatProvider = System.Globalization.CultureInfo.InvariantCulture;
         // Throws if the day does not exist in that month. Callers pass 1 or DaysInMonth, which
         // always exist.
-        DateTime date = new System.DateTime(year, month, dayOfMonth);
-        return date.ToString("yyyy-MM-dd", formatProvider);
+        return new System.DateTime(year, month, dayOfMonth).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
     }
 
     public void showDataMonthly(string indexid, int monthOfMonthly, int yearOfMonthly)
